@@ -1,0 +1,7 @@
+namespace Dratato.Rfid.Devices
+{
+    public enum RfidReaderType
+    {
+        AT188
+    }
+}

@@ -1,0 +1,51 @@
+using Dratato.Rfid.Devices;
+using System;
+using Windows.UI.Xaml.Controls;
+
+namespace Dratato.Rfid.UI
+{
+    public sealed partial class OptionsDialog : ContentDialog
+    {
+        private readonly RfidReader _rfidReader;
+
+        /// <summary>
+        /// Loads the reader's current settings when the dialog opens and writes them back only when
+        /// OK closes it.
+        /// </summary>
+        public OptionsDialog(RfidReader rfidReader)
+        {
+            if (rfidReader == null)
+            {
+                throw new ArgumentNullException(nameof(rfidReader));
+            }
+
+            this.InitializeComponent();
+
+            _rfidReader = rfidReader;
+
+            this.Opened += OptionsControl_Opened;
+            this.Closing += OptionsControl_Closing;
+        }
+
+        private async void OptionsControl_Opened(ContentDialog sender,ContentDialogOpenedEventArgs args)
+        {
+            _isScanButtonEnabledCheckBox.IsChecked = await _rfidReader.GetIsScanButtonEnabledAsync();
+            _isContinuousModeCheckBox.IsChecked = await _rfidReader.GetIsContinuousModeAsync();
+        }
+        private async void OptionsControl_Closing(ContentDialog sender, ContentDialogClosingEventArgs args)
+        {
+            if (args.Result == ContentDialogResult.Primary)
+            {
+                // The deferral holds the dialog open until both settings are written; without it
+                // the dialog would close before the awaits finish.
+                var deferal = args.GetDeferral();
+
+                // An indeterminate checkbox (null) counts as unchecked.
+                await _rfidReader.SetIsScanButtonEnabledAsync(_isScanButtonEnabledCheckBox.IsChecked == true);
+                await _rfidReader.SetIsContinuousModeAsync(_isContinuousModeCheckBox.IsChecked == true);
+
+                deferal.Complete();
+            }
+        }
+    }
+}
