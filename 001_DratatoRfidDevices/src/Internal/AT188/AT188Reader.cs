@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Dratato.Rfid.Devices.Internal.Collections;
 
 namespace Dratato.Rfid.Devices.Internal.AT188
 {
