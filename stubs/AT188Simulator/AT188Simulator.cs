@@ -240,7 +240,8 @@ namespace Dratato.Rfid.Stubs
             => Send(subCode, errorCode.ToString("X4", CultureInfo.InvariantCulture) + data);
 
         /// <summary>
-        /// '~', code, sub-code, payload, CR LF. While the port is closed the bytes are lost.
+        /// '~', code, sub-code, payload, CR LF. The master side does not block: bytes the terminal
+        /// cannot take are dropped.
         /// </summary>
         void Send(byte subCode, string payload)
         {
