@@ -172,6 +172,7 @@ namespace Dratato.Rfid.Stubs
                 return;
             }
 
+            _rounds?.Cancel();
             var rounds = _rounds = new CancellationTokenSource();
             Task.Run(async () =>
             {
