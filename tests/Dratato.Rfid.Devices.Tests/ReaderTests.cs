@@ -193,6 +193,11 @@ namespace Dratato.Rfid.Devices.Tests
             Assert.Equal("RFID", (await ReadAsync(reader, BankType.User, 4, 4)).MemoryString);
 
             stopped = WhenStopped(reader);
+            await reader.WriteMemoryAsync(BankType.User, 8, Encoding.ASCII.GetBytes("TAG"), CancellationToken.None);
+            await stopped;
+            Assert.Equal(new byte[] { (byte)'T', (byte)'A', (byte)'G', 0 }, (await ReadAsync(reader, BankType.User, 8, 4)).MemoryBytes);
+
+            stopped = WhenStopped(reader);
             var locked = await Assert.ThrowsAsync<InvalidOperationException>(() => reader.WriteMemoryAsync(BankType.TID, 0, new byte[2], CancellationToken.None));
             Assert.Contains("\"0004\"", locked.Message);
             await stopped;

@@ -501,13 +501,13 @@ namespace Dratato.Rfid.Devices.Internal.AT188
                                      + string.Format("{0}", (length * 4))
                                      + "}", valueStr).Replace(" ", "");
 
-            // An odd number of digits is padded with leading zeros to whole words, so "AABBCC"
-            // becomes "0000AABBCC"… after padding, each 4-digit group is sent as one
-            // comma-separated word.
+            // An odd number of bytes is padded with trailing zeros to whole words, so "AABBCC"
+            // becomes "AABBCC00" and each byte keeps its offset; each 4-digit group is then sent
+            // as one comma-separated word.
             int modeint = valueStr.Length % 4;
             if (modeint != 0)
             {
-                valueStr = valueStr.PadLeft(valueStr.Length + (4 - modeint), '0');
+                valueStr = valueStr.PadRight(valueStr.Length + (4 - modeint), '0');
             }
             // Appends each word after the header, for example "bank,offset,AABB,CC00".
             for (int i = 0; i < length; i++)
