@@ -180,6 +180,19 @@ namespace Dratato.Rfid.Devices.Tests
         }
 
         [Fact]
+        public async Task ReadMemory_WithAnUnreadableReply_EndsWhenCancelled_AndLaterEventsStillArrive()
+        {
+            // Un tag au code vide donne une réponse mémoire sans code de tag, que MemoryData refuse.
+            using var simulator = new AT188Simulator(string.Empty);
+            using var reader = await ConnectAsync(simulator);
+            var stopped = WhenStopped(reader);
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+
+            await Assert.ThrowsAsync<OperationCanceledException>(() => reader.ReadMemoryAsync(BankType.User, 0, 4, cancellation.Token));
+            await stopped;
+        }
+
+        [Fact]
         public async Task WriteMemory_TextReadsBack_TidIsLocked_AndNullIsRefused()
         {
             using var simulator = new AT188Simulator(Tag1);

@@ -284,8 +284,8 @@ namespace Dratato.Rfid.Devices.Internal.AT188
 
         /// <summary>
         /// Takes only event commands from the queue, so request replies stay for
-        /// SendRequestPacketAsync. Cancellation ends the loop quietly; any other exception ends it
-        /// for good.
+        /// SendRequestPacketAsync. Cancellation ends the loop quietly; an event that cannot be parsed
+        /// or handled is traced and skipped.
         /// </summary>
         async void EventsPump(CancellationToken cancellationToken)
         {
@@ -297,26 +297,36 @@ namespace Dratato.Rfid.Devices.Internal.AT188
                     {
                         var response = _responsePackets.TakeFromAny(_supportedEventCommands, cancellationToken);
 
-                        if (response.Command == Commands.StartedInventoryEvent)
-                            OnStartedInventory(EventArgs.Empty);
-                        else if (response.Command == Commands.StartedReadMemoryEvent)
-                            OnStartedReadMemory(EventArgs.Empty);
-                        else if (response.Command == Commands.StartedWriteMemoryEvent)
-                            OnStartedWriteMemory(EventArgs.Empty);
-                        else if (response.Command == Commands.TagReadEvent)
+                        // A packet that fails to parse, or a handler that throws, is traced and
+                        // skipped, so the events that follow still arrive.
+                        try
                         {
-                            var tag = TagData.FromResponsePacket(response);
-                            OnTagRead(new TagReadEventArgs(tag));
+                            if (response.Command == Commands.StartedInventoryEvent)
+                                OnStartedInventory(EventArgs.Empty);
+                            else if (response.Command == Commands.StartedReadMemoryEvent)
+                                OnStartedReadMemory(EventArgs.Empty);
+                            else if (response.Command == Commands.StartedWriteMemoryEvent)
+                                OnStartedWriteMemory(EventArgs.Empty);
+                            else if (response.Command == Commands.TagReadEvent)
+                            {
+                                var tag = TagData.FromResponsePacket(response);
+                                OnTagRead(new TagReadEventArgs(tag));
+                            }
+                            else if (response.Command == Commands.MemoryReadEvent)
+                            {
+                                var memoryData = MemoryData.FromResponsePacket(response);
+                                OnMemoryRead(new MemoryReadEventArgs(memoryData));
+                            }
+                            else if (response.Command == Commands.StoppedEvent)
+                                OnStoppedScan(EventArgs.Empty);
+                            else
+                                throw new NotSupportedException();
                         }
-                        else if (response.Command == Commands.MemoryReadEvent)
+                        catch (Exception exception)
                         {
-                            var memoryData = MemoryData.FromResponsePacket(response);
-                            OnMemoryRead(new MemoryReadEventArgs(memoryData));
+                            TraceSources.Default.TraceEvent(TraceEventType.Error, 0,
+                                "Événement [" + response.Command + "] ignoré : " + exception.Message);
                         }
-                        else if (response.Command == Commands.StoppedEvent)
-                            OnStoppedScan(EventArgs.Empty);
-                        else
-                            throw new NotSupportedException();
                     }
                 }
                 catch (OperationCanceledException) { }
