@@ -375,12 +375,22 @@ namespace Dratato.Rfid.Devices
 
         /// <summary>
         /// This runs on a thread-pool timer thread. The battery level is read there, and the
-        /// property is set on the scheduler so listeners are notified on its thread.
+        /// property is set on the scheduler so listeners are notified on its thread. A read that
+        /// fails, because the reader no longer answers or Disconnect ran meanwhile, is traced as a
+        /// warning and the next tick tries again.
         /// </summary>
         private async void KeepAliveTimer_Callback(object state)
         {
-            var remainingBattery = await this.InternalReader.GetRemainingBatteryAsync();
-            await Task.Factory.StartNew(() => { this.RemainingBattery = remainingBattery; }, CancellationToken.None, TaskCreationOptions.None, _taskScheduler);
+            try
+            {
+                var remainingBattery = await this.InternalReader.GetRemainingBatteryAsync();
+                await Task.Factory.StartNew(() => { this.RemainingBattery = remainingBattery; }, CancellationToken.None, TaskCreationOptions.None, _taskScheduler);
+            }
+            catch (Exception exception)
+            {
+                TraceSources.Default.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0,
+                    "La lecture du niveau de batterie a échoué : " + exception.Message);
+            }
         }
 
         // Gestion des évènements provenant du ou des lecteurs RFID connectés

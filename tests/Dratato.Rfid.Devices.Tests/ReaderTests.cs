@@ -261,7 +261,7 @@ namespace Dratato.Rfid.Devices.Tests
         [Fact]
         public async Task KeepAlive_BringsTheNewBatteryLevel()
         {
-            using var simulator = new AT188Simulator();
+            var simulator = new AT188Simulator();
             using var reader = await ReaderTests.ConnectAsync(simulator);
             var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             reader.PropertyChanged += (sender, e) =>
@@ -274,6 +274,11 @@ namespace Dratato.Rfid.Devices.Tests
             await changed.Task.WaitAsync(TimeSpan.FromSeconds(15));
 
             Assert.Equal(25, reader.RemainingBattery);
+
+            // Le lecteur ne répond plus : le maintien suivant échoue sans faire tomber le processus.
+            simulator.Dispose();
+            await Task.Delay(TimeSpan.FromSeconds(12));
+            Assert.True(reader.IsConnected);
         }
     }
 }
