@@ -43,7 +43,13 @@ namespace Dratato.Rfid.Devices.Internal.AT188
             {
                 if (_cleanupTimer != null)
                 {
-                    _cleanupTimer.Dispose();
+                    // Waits for a running or queued cleanup to end, so none reaches the collections
+                    // disposed below.
+                    using (var cleanupEnded = new ManualResetEvent(false))
+                    {
+                        if (_cleanupTimer.Dispose(cleanupEnded))
+                            cleanupEnded.WaitOne();
+                    }
                     _cleanupTimer = null;
                 }
                 if (!_blockingCollectionsDisposed)
