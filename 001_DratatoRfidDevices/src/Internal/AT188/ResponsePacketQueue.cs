@@ -76,10 +76,10 @@ namespace Dratato.Rfid.Devices.Internal.AT188
         {
             if (responsePacket is null)
                 throw new ArgumentNullException(nameof(responsePacket));
-            GetBlockingCollection(responsePacket.Command).Add(responsePacket);
-            // The time is set after the packet is visible, so a concurrent Cleanup may briefly see
-            // the default time and treat the packet as stale.
+            // The time is set before the packet is visible, so a concurrent Cleanup never sees the
+            // default time and takes the packet for a stale one.
             responsePacket.EnqueueTime = DateTime.Now;
+            GetBlockingCollection(responsePacket.Command).Add(responsePacket);
         }
 
         public bool TryTake(out ResponsePacket responsePacket, Command command,
