@@ -581,13 +581,16 @@ namespace Dratato.Rfid.Devices
             if (continuous)
                 await this.SetIsContinuousModeAsync(false);
 
+            var registration = default(CancellationTokenRegistration);
             try
             {
                 // Cleared before the start, so a result from an earlier operation cannot be taken
                 // as this one's.
                 _readMemoryData = null;
-                // On cancellation the reader is told to stop, which also ends the wait below.
-                cancellationToken.Register(async () => await this.InternalReader.StopAsync());
+                // On cancellation the reader is told to stop, which also ends the wait below. The
+                // registration is released in finally, so a later cancellation of the same token
+                // no longer stops the reader.
+                registration = cancellationToken.Register(async () => await this.InternalReader.StopAsync());
                 await this.InternalReader.StartReadMemoryAsync(bankType, offset, length);
 
                 // Polls every 100 ms until a result arrives or the token is cancelled. There is no
@@ -610,6 +613,7 @@ namespace Dratato.Rfid.Devices
             }
             finally
             {
+                registration.Dispose();
                 if (continuous)
                     await this.SetIsContinuousModeAsync(true);
             }
@@ -640,11 +644,12 @@ namespace Dratato.Rfid.Devices
             if (continuous)
                 await this.SetIsContinuousModeAsync(false);
 
+            var registration = default(CancellationTokenRegistration);
             try
             {
                 // The write result also arrives through the MemoryRead handler and this field.
                 _readMemoryData = null;
-                cancellationToken.Register(async () => await this.InternalReader.StopAsync());
+                registration = cancellationToken.Register(async () => await this.InternalReader.StopAsync());
                 await this.InternalReader.StartWriteMemoryAsync(bankType, offset, data);
 
                 await Task.Run(async () =>
@@ -664,6 +669,7 @@ namespace Dratato.Rfid.Devices
             }
             finally
             {
+                registration.Dispose();
                 if (continuous)
                     await this.SetIsContinuousModeAsync(true);
             }
