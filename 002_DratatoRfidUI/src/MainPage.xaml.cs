@@ -208,7 +208,15 @@ namespace Dratato.Rfid.UI
         /// <param name="e">Argument d'événement.</param>
         private async void _startInventoryButton_Click(object sender, RoutedEventArgs e)
         {
-            await _rfidReader.StartInventoryAsync();
+            // A refused or failed command goes to the log instead of ending the application.
+            try
+            {
+                await _rfidReader.StartInventoryAsync();
+            }
+            catch (Exception exception)
+            {
+                TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, exception.Message);
+            }
         }
 
         /// <summary>
@@ -218,7 +226,15 @@ namespace Dratato.Rfid.UI
         /// <param name="e">Argument d'événement.</param>
         private async void _stopButton_Click(object sender, RoutedEventArgs e)
         {
-            await _rfidReader.StopAsync();
+            // A refused or failed command goes to the log instead of ending the application.
+            try
+            {
+                await _rfidReader.StopAsync();
+            }
+            catch (Exception exception)
+            {
+                TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, exception.Message);
+            }
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using Dratato.Rfid.Devices;
 using System;
+using System.Diagnostics;
 using Windows.UI.Xaml.Controls;
 
 namespace Dratato.Rfid.UI
@@ -29,8 +30,15 @@ namespace Dratato.Rfid.UI
 
         private async void OptionsControl_Opened(ContentDialog sender,ContentDialogOpenedEventArgs args)
         {
-            _isScanButtonEnabledCheckBox.IsChecked = await _rfidReader.GetIsScanButtonEnabledAsync();
-            _isContinuousModeCheckBox.IsChecked = await _rfidReader.GetIsContinuousModeAsync();
+            try
+            {
+                _isScanButtonEnabledCheckBox.IsChecked = await _rfidReader.GetIsScanButtonEnabledAsync();
+                _isContinuousModeCheckBox.IsChecked = await _rfidReader.GetIsContinuousModeAsync();
+            }
+            catch (Exception exception)
+            {
+                TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Options : " + exception.Message);
+            }
         }
         private async void OptionsControl_Closing(ContentDialog sender, ContentDialogClosingEventArgs args)
         {
@@ -40,9 +48,17 @@ namespace Dratato.Rfid.UI
                 // the dialog would close before the awaits finish.
                 var deferal = args.GetDeferral();
 
-                // An indeterminate checkbox (null) counts as unchecked.
-                await _rfidReader.SetIsScanButtonEnabledAsync(_isScanButtonEnabledCheckBox.IsChecked == true);
-                await _rfidReader.SetIsContinuousModeAsync(_isContinuousModeCheckBox.IsChecked == true);
+                // An indeterminate checkbox (null) counts as unchecked. A reader that fails to take
+                // a setting still lets the dialog close; the log tells why.
+                try
+                {
+                    await _rfidReader.SetIsScanButtonEnabledAsync(_isScanButtonEnabledCheckBox.IsChecked == true);
+                    await _rfidReader.SetIsContinuousModeAsync(_isContinuousModeCheckBox.IsChecked == true);
+                }
+                catch (Exception exception)
+                {
+                    TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Options : " + exception.Message);
+                }
 
                 deferal.Complete();
             }

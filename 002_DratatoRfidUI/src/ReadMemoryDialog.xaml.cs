@@ -1,5 +1,6 @@
 using Dratato.Rfid.Devices;
 using System;
+using System.Diagnostics;
 using System.Threading;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -39,9 +40,12 @@ namespace Dratato.Rfid.UI
         private async void _readButton_Click(object sender, RoutedEventArgs e)
         {
             BankType bankType = (BankType)_bankTypeComboBox.SelectedItem;
-            // Parsing throws on empty or non-numeric input, before the controls are disabled.
-            Int32 offset = Int32.Parse(_offsetTextBox.Text);
-            Int32 length = Int32.Parse(_lengthTextBox.Text);
+            // Empty or non-numeric input shows "<erreur>" and sends nothing to the reader.
+            if (!Int32.TryParse(_offsetTextBox.Text, out Int32 offset) || !Int32.TryParse(_lengthTextBox.Text, out Int32 length))
+            {
+                _tagCodeTextBox.Text = _memoryTextBox.Text = _hexTextBox.Text = "<erreur>";
+                return;
+            }
 
             MemoryData memoryData = null;
 
@@ -61,6 +65,11 @@ namespace Dratato.Rfid.UI
             try
             {
                 memoryData = await RfidReader.ReadMemoryAsync(bankType, offset, length, _cancellationTokenSource.Token);
+            }
+            catch (Exception exception)
+            {
+                // A cancelled or failed read shows "<erreur>" below; the log tells why.
+                TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Lecture mémoire : " + exception.Message);
             }
             finally
             {

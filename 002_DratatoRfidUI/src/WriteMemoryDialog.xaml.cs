@@ -1,5 +1,6 @@
 using Dratato.Rfid.Devices;
 using System;
+using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using Windows.UI.Xaml;
@@ -40,9 +41,12 @@ namespace Dratato.Rfid.UI
         private async void _writeButton_Click(object sender, RoutedEventArgs e)
         {
             BankType bankType = (BankType)_bankTypeComboBox.SelectedItem;
-            // Int32.Parse throws on empty or non-numeric text, before any control is disabled.
-            Int32 offset = Int32.Parse(_offsetTextBox.Text);
-            Int32 length = Int32.Parse(_lengthTextBox.Text);
+            // Empty or non-numeric text shows "<erreur>" and sends nothing to the reader.
+            if (!Int32.TryParse(_offsetTextBox.Text, out Int32 offset) || !Int32.TryParse(_lengthTextBox.Text, out Int32 length))
+            {
+                _tagCodeTextBox.Text = "<erreur>";
+                return;
+            }
 
             // Characters outside ASCII become '?' bytes.
             Byte[] memoryBytes = Encoding.ASCII.GetBytes(_memoryTextBox.Text);
@@ -76,11 +80,15 @@ namespace Dratato.Rfid.UI
             {
                 memoryData = await RfidReader.WriteMemoryAsync(bankType, offset, memoryBytes, _cancellationTokenSource.Token);
             }
+            catch (Exception exception)
+            {
+                // A cancelled or failed write shows "<erreur>" below; the log tells why.
+                TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Écriture mémoire : " + exception.Message);
+            }
             finally
             {
-                // Runs on success, cancellation or failure, so the controls always come back; an
-                // exception still propagates out of this async void handler after the tag code
-                // shows "<erreur>".
+                // Runs on success, cancellation or failure, so the controls always come back and a
+                // failure leaves "<erreur>" as the tag code.
                 _cancellationTokenSource.Dispose();
                 _cancellationTokenSource = null;
 
