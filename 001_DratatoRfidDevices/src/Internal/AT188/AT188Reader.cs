@@ -220,55 +220,66 @@ namespace Dratato.Rfid.Devices.Internal.AT188
         /// </summary>
         async void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            var completeBytes = await Task.Run<byte[]>(() =>
+            // A read cut short by Dispose closing the port is dropped quietly, and a buffer that
+            // fails to parse is traced: an exception leaving this async void handler would end the
+            // process.
+            try
             {
-                lock (_receiveStreamLock)
+                var completeBytes = await Task.Run<byte[]>(() =>
                 {
-                    // Reads at most one read-buffer's worth; read may be smaller, and only that
-                    // many bytes are appended.
-                    var bytes = new byte[_serialPort.ReadBufferSize];
-
-                    var read = _serialPort.BaseStream.Read(bytes, 0, bytes.Length);
-
-                    _receiveStream.Seek(0, SeekOrigin.End);
-                    _receiveStream.Write(bytes, 0, read);
-
-                    // Bytes build up until the buffer ends with CR LF. Only then is the whole
-                    // buffer handed on and cleared, so a reply split across reads is joined first.
-                    // One chunk may carry several packets.
-                    if (_receiveStream.Length >= 2)
+                    lock (_receiveStreamLock)
                     {
-                        // Check if the last 2 bytes are the delimeter '\r\n'
-                        _receiveStream.Seek(-2, SeekOrigin.End);
-                        if (_receiveStream.ReadByte() == '\r' && _receiveStream.ReadByte() == '\n')
+                        // Reads at most one read-buffer's worth; read may be smaller, and only that
+                        // many bytes are appended.
+                        var bytes = new byte[_serialPort.ReadBufferSize];
+
+                        var read = _serialPort.BaseStream.Read(bytes, 0, bytes.Length);
+
+                        _receiveStream.Seek(0, SeekOrigin.End);
+                        _receiveStream.Write(bytes, 0, read);
+
+                        // Bytes build up until the buffer ends with CR LF. Only then is the whole
+                        // buffer handed on and cleared, so a reply split across reads is joined first.
+                        // One chunk may carry several packets.
+                        if (_receiveStream.Length >= 2)
                         {
-                            var allBytes = _receiveStream.ToArray();
-                            _receiveStream.SetLength(0);
-                            return allBytes;
+                            // Check if the last 2 bytes are the delimeter '\r\n'
+                            _receiveStream.Seek(-2, SeekOrigin.End);
+                            if (_receiveStream.ReadByte() == '\r' && _receiveStream.ReadByte() == '\n')
+                            {
+                                var allBytes = _receiveStream.ToArray();
+                                _receiveStream.SetLength(0);
+                                return allBytes;
+                            }
                         }
-                    }
 
-                    return null;
-                }
-            });
-
-            if (completeBytes != null)
-            {
-                await Task.Run(() =>
-                {
-                    // Parsed packets go into the shared queue; requests and the events loop each
-                    // take the commands they wait for.
-                    var packets = ResponsePacket.FromBytes(completeBytes);
-                    foreach (var packet in packets)
-                    {
-                        string data = packet.Data != null
-                            ? Encoding.ASCII.GetString(packet.Data)
-                            : string.Empty;
-                        TraceSources.Default.TraceEvent(TraceEventType.Verbose, 0,
-                            string.Format("RESPONSE <== [{0}] (Error={1:X4}, Data={2})", packet.Command, packet.ErrorCode, data));
-                        _responsePackets.Add(packet);
+                        return null;
                     }
                 });
+
+                if (completeBytes != null)
+                {
+                    await Task.Run(() =>
+                    {
+                        // Parsed packets go into the shared queue; requests and the events loop each
+                        // take the commands they wait for.
+                        var packets = ResponsePacket.FromBytes(completeBytes);
+                        foreach (var packet in packets)
+                        {
+                            string data = packet.Data != null
+                                ? Encoding.ASCII.GetString(packet.Data)
+                                : string.Empty;
+                            TraceSources.Default.TraceEvent(TraceEventType.Verbose, 0,
+                                string.Format("RESPONSE <== [{0}] (Error={1:X4}, Data={2})", packet.Command, packet.ErrorCode, data));
+                            _responsePackets.Add(packet);
+                        }
+                    });
+                }
+            }
+            catch (Exception exception)
+            {
+                if (_serialPort != null)
+                    TraceSources.Default.TraceEvent(TraceEventType.Error, 0, "Données reçues ignorées : " + exception.Message);
             }
         }
 
