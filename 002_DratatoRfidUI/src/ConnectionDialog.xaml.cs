@@ -38,7 +38,7 @@ namespace Dratato.Rfid.UI
             if (args.Result == ContentDialogResult.Primary)
             {
                 // The deferral holds the dialog open until the connection succeeds or fails.
-                var deferal = args.GetDeferral();
+                var deferral = args.GetDeferral();
 
                 _errorTextBlock.Text = string.Empty;
                 try
@@ -53,7 +53,7 @@ namespace Dratato.Rfid.UI
                     args.Cancel = true;
                 }
 
-                deferal.Complete();
+                deferral.Complete();
             }
         }
     }

@@ -24,11 +24,11 @@ namespace Dratato.Rfid.UI
 
             _rfidReader = rfidReader;
 
-            this.Opened += OptionsControl_Opened;
-            this.Closing += OptionsControl_Closing;
+            this.Opened += OptionsDialog_Opened;
+            this.Closing += OptionsDialog_Closing;
         }
 
-        private async void OptionsControl_Opened(ContentDialog sender,ContentDialogOpenedEventArgs args)
+        private async void OptionsDialog_Opened(ContentDialog sender,ContentDialogOpenedEventArgs args)
         {
             try
             {
@@ -40,13 +40,13 @@ namespace Dratato.Rfid.UI
                 TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Options : " + exception.Message);
             }
         }
-        private async void OptionsControl_Closing(ContentDialog sender, ContentDialogClosingEventArgs args)
+        private async void OptionsDialog_Closing(ContentDialog sender, ContentDialogClosingEventArgs args)
         {
             if (args.Result == ContentDialogResult.Primary)
             {
                 // The deferral holds the dialog open until both settings are written; without it
                 // the dialog would close before the awaits finish.
-                var deferal = args.GetDeferral();
+                var deferral = args.GetDeferral();
 
                 // An indeterminate checkbox (null) counts as unchecked. A reader that fails to take
                 // a setting still lets the dialog close; the log tells why.
@@ -60,7 +60,7 @@ namespace Dratato.Rfid.UI
                     TraceSources.Default.TraceEvent(TraceEventType.Warning, 0, "Options : " + exception.Message);
                 }
 
-                deferal.Complete();
+                deferral.Complete();
             }
         }
     }
