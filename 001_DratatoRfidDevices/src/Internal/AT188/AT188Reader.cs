@@ -525,10 +525,10 @@ namespace Dratato.Rfid.Devices.Internal.AT188
             // An odd number of bytes is padded with trailing zeros to whole words, so "AABBCC"
             // becomes "AABBCC00" and each byte keeps its offset; each 4-digit group is then sent
             // as one comma-separated word.
-            int modeint = valueStr.Length % 4;
-            if (modeint != 0)
+            int remainder = valueStr.Length % 4;
+            if (remainder != 0)
             {
-                valueStr = valueStr.PadRight(valueStr.Length + (4 - modeint), '0');
+                valueStr = valueStr.PadRight(valueStr.Length + (4 - remainder), '0');
             }
             // Appends each word after the header, for example "bank,offset,AABB,CC00".
             for (int i = 0; i < length; i++)
